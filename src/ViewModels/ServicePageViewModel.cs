@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Forms;
+using SystemWindowsForms = System.Windows.Forms;
 using System.Windows.Input;
 using CalroVex.InstrumentMercurySdt.Nodes;
 using CalroVex.InstrumentMercurySdt.Nodes.Transducer;
@@ -16,7 +17,6 @@ using CalroVex.InstrumentSupport;
 using CalroVex.MercuryCommonApplicationService;
 using CalroVex.MercuryCommonNotificationService;
 using CalroVex.MercuryDeviceSupport;
-using CalroVex.CommonComponents.Variables;
 using CalroVex.PrismUtility;
 
 namespace CalroVex.MercurySdtViewModels.ViewModels

@@ -14,7 +14,6 @@ using CalroVex.MercuryCommonViewModels.ViewModel.CalibrationViewModels;
 using CalroVex.MercurySDTCalibrationService;
 using CalroVex.MercuryTypesSdt.TestModes;
 using CalroVex.PrismUtility;
-using TAResources;
 #endregion
 namespace CalroVex.MercurySdtViewModels.ViewModels.Calibrations.AutoCalibrations
 {
