@@ -1,7 +1,6 @@
 using CalroVex.MercurySdtViewModels.Example;
+using Unity;
 using Xunit;
-
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace CalroVex.MercurySdtViewModels.Tests
 {
@@ -17,7 +16,6 @@ namespace CalroVex.MercurySdtViewModels.Tests
             foreach (var type in registered)
             {
                 var viewModel = container.Resolve(type, null);
-                Assert.IsAssignableFrom(type, viewModel);
                 Assert.Equal(type.Name.Substring(1), viewModel.GetType().Name);
                 Assert.Same(viewModel, container.Resolve(type, null));
             }

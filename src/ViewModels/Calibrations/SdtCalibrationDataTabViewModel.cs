@@ -541,12 +541,11 @@ namespace CalroVex.MercurySdtViewModels.ViewModels.Calibrations
             // Check if HeatFlow Calibration is set. Set it as selected Heat Flow cal. Otherwise default. 
             if (cortex.Calibrations.ContainsKey(CalibrationTypes.HeatFlow))
             {
-                // The GUID test searches every type, not just heat flow. If the GUID appears only
-                // on another type, First on the filtered list throws. Because the dual
-                // calibrations share the heat flow GUID, the duals filtered below must also be
-                // matched by both type and GUID.
+                // The GUID is tested within this type's entries only: the dual calibrations
+                // share the heat flow GUID, so a GUID found on another type must not select here.
+                // The duals below are matched by both type and GUID in the same way.
                 if (Model.AllCalibrations.Any(x => x.InstrumentResponse.CalibrationType == CalibrationTypes.HeatFlow) &&
-                     Model.AllCalibrations.Any(x => x.InstrumentResponse.GUID == cortex.Calibrations[CalibrationTypes.HeatFlow].GUID))
+                     Model.AllCalibrations.Any(x => x.InstrumentResponse.CalibrationType == CalibrationTypes.HeatFlow && x.InstrumentResponse.GUID == cortex.Calibrations[CalibrationTypes.HeatFlow].GUID))
                 {
                     var calArray = new List<ICalibrationSummaryBase>(Model.AllCalibrations.Where(item => item.InstrumentResponse.CalibrationType == CalibrationTypes.HeatFlow));
                     // Setting the heat flow can already select the matching duals through its
@@ -565,7 +564,7 @@ namespace CalroVex.MercurySdtViewModels.ViewModels.Calibrations
             if(cortex.Calibrations.ContainsKey(CalibrationTypes.DualDeltaT))
             {
                 if (Model.AllCalibrations.Any(x => x.InstrumentResponse.CalibrationType == CalibrationTypes.DualDeltaT) &&
-                     Model.AllCalibrations.Any(x => x.InstrumentResponse.GUID == cortex.Calibrations[CalibrationTypes.DualDeltaT].GUID))
+                     Model.AllCalibrations.Any(x => x.InstrumentResponse.CalibrationType == CalibrationTypes.DualDeltaT && x.InstrumentResponse.GUID == cortex.Calibrations[CalibrationTypes.DualDeltaT].GUID))
                 {
                     var calArray = new List<ICalibrationSummaryBase>(Model.AllCalibrations.Where(item => item.InstrumentResponse.CalibrationType == CalibrationTypes.DualDeltaT));
                     SelectedDualDeltaTCal = calArray.First(x => x.InstrumentResponse.GUID == cortex.Calibrations[CalibrationTypes.DualDeltaT].GUID);
@@ -581,7 +580,7 @@ namespace CalroVex.MercurySdtViewModels.ViewModels.Calibrations
             if (cortex.Calibrations.ContainsKey(CalibrationTypes.DualWeight))
             {
                 if (Model.AllCalibrations.Any(x => x.InstrumentResponse.CalibrationType == CalibrationTypes.DualWeight) &&
-                     Model.AllCalibrations.Any(x => x.InstrumentResponse.GUID == cortex.Calibrations[CalibrationTypes.DualWeight].GUID))
+                     Model.AllCalibrations.Any(x => x.InstrumentResponse.CalibrationType == CalibrationTypes.DualWeight && x.InstrumentResponse.GUID == cortex.Calibrations[CalibrationTypes.DualWeight].GUID))
                 {
                     var calArray = new List<ICalibrationSummaryBase>(Model.AllCalibrations.Where(item => item.InstrumentResponse.CalibrationType == CalibrationTypes.DualWeight));
                     SelectedDualWeightCal = calArray.First(x => x.InstrumentResponse.GUID == cortex.Calibrations[CalibrationTypes.DualWeight].GUID);
