@@ -33,6 +33,14 @@ namespace CalroVex.MercurySdtViewModels.Tests
 
         protected T Resolve<T>() => Container.Resolve<T>();
 
+        /// <summary>
+        /// Acts as the user on the dialog with this title once it shows: xdotool actions on its
+        /// window, $w.
+        /// </summary>
+        protected static void UserAnswers(string title, string actions) =>
+            Process.Start(new ProcessStartInfo("bash", "-c \"w=$(timeout 20 xdotool search --sync --onlyvisible --name '^" + title
+                + "$' | head -1); sleep 0.5; xdotool windowfocus --sync $w " + actions + "\"") { UseShellExecute = false });
+
         /// <summary>Waits for work the view models hand to a background task.</summary>
         protected static void Until(Func<bool> condition)
         {

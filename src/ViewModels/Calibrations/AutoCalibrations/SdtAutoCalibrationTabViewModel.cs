@@ -135,11 +135,11 @@ namespace CalroVex.MercurySdtViewModels.ViewModels.Calibrations.AutoCalibrations
             // filled only once.
             if (_userViewed) return;
 
-            // The flag is set before the connection check, so if the instrument is offline on
-            // first load the panels are not tried again on later loads.
-            _userViewed = true;
+            // The flag is set only once the regions are filled, so a tab first shown while the
+            // instrument is offline fills them on a later load.
             if (_instrument.IsConnected)
             {
+                _userViewed = true;
                 // Determine and put the correctly named views into the columns
 
                 _regionManager.RequestNavigate("BaselineRegion", "BaselineAutoCalView");
