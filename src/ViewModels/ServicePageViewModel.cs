@@ -181,15 +181,13 @@ namespace CalroVex.MercurySdtViewModels.ViewModels
                 // per line as "Name,Value"; a null value gives "Name," with an empty value.
                 foreach (var prop in  (Model.AutoSampler                          as SDTASNode).UserCalibrationPoints.GetType().GetProperties().ToList())
                 {
-                    // Values are written with ToString and read back with Convert.ChangeType, both
-                    // under the current culture, so a decimal comma in a value also splits the
-                    // line on load.
-                    csv.AppendLine(prop.Name + "," + prop.GetValue(((Model.AutoSampler as SDTASNode).UserCalibrationPoints))?.ToString());
+                    // Values are written and read back under the invariant culture, so a decimal
+                    // comma never splits the line on load.
+                    csv.AppendLine(prop.Name + "," + Convert.ToString(prop.GetValue(((Model.AutoSampler as SDTASNode).UserCalibrationPoints)), System.Globalization.CultureInfo.InvariantCulture));
                 }
 
-                // The ".csv" is appended even when the dialog name already ends in it, so the file
-                // is written as "name.csv.csv"; the load path reads the chosen name as it is.
-                System.IO.File.WriteAllText(fd.FileName + ".csv", csv.ToString());
+                // The dialog adds the ".csv" extension itself, so the chosen name is written as it is.
+                System.IO.File.WriteAllText(fd.FileName, csv.ToString());
                 return;
             }
             if (command == "LoadAutoSamplerCSV")
@@ -216,7 +214,7 @@ namespace CalroVex.MercurySdtViewModels.ViewModels
                     if(prop == null)
                         continue;
                     //Set the properties from the CSV
-                    prop.SetValue(autoSamplerPositionData, Convert.ChangeType(line[1].Replace("\r", ""), prop.PropertyType), null);
+                    prop.SetValue(autoSamplerPositionData, Convert.ChangeType(line[1].Replace("\r", ""), prop.PropertyType, System.Globalization.CultureInfo.InvariantCulture), null);
                 }
                 //Set to the calibration we've just built from the CSV
                 if ((Model.AutoSampler as SDTASNode).ApplyCalPointsToUserCalibration(autoSamplerPositionData))
@@ -437,9 +435,8 @@ namespace CalroVex.MercurySdtViewModels.ViewModels
         /// </summary>
         private void AssertCanExecuteChanges()
         {
-            // The apply-room-temperature command is not re-checked here, so its enabled state can
-            // stay stale after the online state changes.
             this.ApplyEcalCommand.ReEvaluateCanExecutCommand(Dispatcher);
+            this.ApplyRoomTemperatureCommand.ReEvaluateCanExecutCommand(Dispatcher);
             this.ApplyEcalSignalsCommand.ReEvaluateCanExecutCommand(Dispatcher);
         }
         private void OnViewLoaded(object obj)
