@@ -47,7 +47,7 @@ namespace CalroVex.MercurySdtViewModels.Tests
         [Fact]
         public void ChoosingAFolderSetsItAndCancelKeepsTheFolder()
         {
-            UserAnswers("Browse For Folder", "mousemove --window $w 100 87 click 1 sleep 0.3 key Return");
+            UserAnswers("Browse For Folder", "mousemove --window $w 100 87", "click 1", "key Return");
             Tab.SelectFilePath.Execute(null);
             var personal = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
             Assert.Equal(personal, Service.FileDirectory);

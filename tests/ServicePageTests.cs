@@ -158,7 +158,7 @@ namespace CalroVex.MercurySdtViewModels.Tests
         [Fact]
         public void SaveWritesEveryPointToTheChosenFile()
         {
-            UserAnswers("Save As", "type " + Path.Combine(Folder, "points") + "; xdotool key Return");
+            UserAnswers("Save As", "key ctrl+a", "type " + Path.Combine(Folder, "points"), "key Return");
             Page().Apply.Execute("SaveAutoSamplerCSV");
             Assert.Equal(new[] { "Position,Value", "ArmHomeAngle,0", "ArmFurnaceAngle,90", "LiftTrayHeight,12.5", "LiftFurnaceHeight,48" },
                 File.ReadAllLines(Path.Combine(Folder, "points.csv")));
@@ -169,7 +169,7 @@ namespace CalroVex.MercurySdtViewModels.Tests
         {
             var file = Path.Combine(Folder, "points.csv");
             File.WriteAllText(file, "Position,Value\r\nArmHomeAngle,5\r\nLiftTrayHeight,9.25\r\n");
-            UserAnswers("Open", "type " + file + "; xdotool key Return");
+            UserAnswers("Open", "key ctrl+a", "type " + file, "key Return");
             Page().Apply.Execute("LoadAutoSamplerCSV");
             Assert.Equal((5.0, 9.25, 0.0), (Points.ArmHomeAngle, Points.LiftTrayHeight, Points.ArmFurnaceAngle));
             Assert.Contains("Successfully set autosampler values on the instrument", Log.Messages);
@@ -182,11 +182,11 @@ namespace CalroVex.MercurySdtViewModels.Tests
             Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
             try
             {
-                UserAnswers("Save As", "type " + Path.Combine(Folder, "points") + "; xdotool key Return");
+                UserAnswers("Save As", "key ctrl+a", "type " + Path.Combine(Folder, "points"), "key Return");
                 Page().Apply.Execute("SaveAutoSamplerCSV");
                 Assert.True(File.Exists(Path.Combine(Folder, "points.csv")));
                 Instrument.AutoSampler.ApplyCalPointsToUserCalibration(new AutoSamplerPositionData());
-                UserAnswers("Open", "type " + Path.Combine(Folder, "points.csv") + "; xdotool key Return");
+                UserAnswers("Open", "key ctrl+a", "type " + Path.Combine(Folder, "points.csv"), "key Return");
                 Page().Apply.Execute("LoadAutoSamplerCSV");
                 Assert.Equal(12.5, Points.LiftTrayHeight);
             }
