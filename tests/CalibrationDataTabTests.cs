@@ -127,8 +127,10 @@ namespace CalroVex.MercurySdtViewModels.Tests
         public void AnActiveDualWhoseGuidIsStoredOnlyForItsHeatFlowDoesNotFailTheTab()
         {
             Cortex.SetCalibration(DT2.InstrumentResponse);
-            Service.AllCalibrations = All.Where(cal => cal != DT2).ToList();
+            Cortex.SetCalibration(DW2.InstrumentResponse);
+            Service.AllCalibrations = All.Where(cal => cal != DT2 && cal != DW2).ToList();
             Assert.Same(DT1, Tab.SelectedDualDeltaTCal);
+            Assert.Same(DW1, Tab.SelectedDualWeightCal);
         }
     }
 }

@@ -7,6 +7,7 @@ using CalroVex.InstrumentSupport;
 using CalroVex.InstrumentSupport.TrayAndPans;
 using CalroVex.MercuryCommonViewModels.ViewModel;
 using CalroVex.MercurySdtViewModels.ViewModels;
+using Unity;
 using Xunit;
 
 namespace CalroVex.MercurySdtViewModels.Tests
@@ -111,6 +112,15 @@ namespace CalroVex.MercurySdtViewModels.Tests
             Assert.True(Tare.EstimatedRemainingTime.TotalSeconds > 630);
             Transducer.StopTareCalibration();
             Until(() => Tare.EstimatedRemainingTime == TimeSpan.Zero);
+        }
+
+        [Fact]
+        public void APageOnAnInstrumentThatIsNotAnSdtOpensWithItsCommandsDisabled()
+        {
+            Container.RegisterInstance(new TrayConfigModel(null) { Tray = Pans });
+            var tare = new TareViewModel();
+            Assert.All(new[] { tare.TareSelectedCommand, tare.ToggleAllSelectionsCommand, tare.StopTareCommand, tare.ClearAllTareCommand },
+                command => Assert.False(command.CanExecute(null)));
         }
     }
 }

@@ -53,7 +53,7 @@ namespace CalroVex.MercurySdtViewModels.ViewModels
             //Initialize the calibration objects
             if (Model.Cortex.IsOnline)
             {
-                Ecal = Model.Cortex.GetCalibration(CalibrationTypes.ECAL);
+                Ecal = (IMercuryCalibration) Model.Cortex.GetCalibration(CalibrationTypes.ECAL)?.Clone();
                 RoomTemperatureOnInstrument = Model.Cortex.GetCalibration(CalibrationTypes.RoomTemp);
             }
 

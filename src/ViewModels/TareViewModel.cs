@@ -53,7 +53,7 @@ namespace CalroVex.MercurySdtViewModels.ViewModels
             ClearAllTareCommand = new StrongDelegateCommand<object>(OnClearAllTareCommand, CanClearAll);
 
             SdtInstrument = Model.InstrumentService as SDTInstrument;
-            _sdtCortex = (SDTCortexNode)SdtInstrument.Cortex;
+            _sdtCortex = (SDTCortexNode)SdtInstrument?.Cortex;
 
             // Event subscriptions and the timer exist only when an instrument and a tray are both
             // present.
@@ -230,13 +230,13 @@ namespace CalroVex.MercurySdtViewModels.ViewModels
 
 
         #region Command Predicates
-        private bool CanTare(object arg) { return SdtInstrument.CanTare; }
+        private bool CanTare(object arg) { return SdtInstrument?.CanTare == true; }
         /// <summary>
         /// Clearing tares is allowed only in Manual mode on a connected instrument.
         /// </summary>
         private bool CanClearAll(object arg)
         {
-            return _sdtCortex.ProgressMode.isSet(MercuryProgressModeEnum.Manual) &&
+            return _sdtCortex?.ProgressMode.isSet(MercuryProgressModeEnum.Manual) == true &&
                    SdtInstrument.IsConnected;
         }
 
@@ -245,7 +245,7 @@ namespace CalroVex.MercurySdtViewModels.ViewModels
         /// </summary>
         private bool CanStop(object arg)
         {
-            return _sdtCortex.ProgressMode.isSet(MercuryProgressModeEnum.Busy) &&
+            return _sdtCortex?.ProgressMode.isSet(MercuryProgressModeEnum.Busy) == true &&
                    SdtInstrument.IsConnected;
         }
         #endregion
