@@ -408,29 +408,27 @@ namespace CalroVex.MercurySdtViewModels.ViewModels.Calibrations
             {
                 // Error code 2008 is shared with OnUnsetCalibration. The message is shown to the
                 // user through the third argument.
-                var strMessage = CalroVex.ThermalResources.Properties.Resources.InstrumentNotIdle;
+                var strMessage = Resources.InstrumentNotIdle;
                 NotificationService.LogErrorMessage(2008, strMessage, true);
                 return;
             }
 
             // The null check on InstrumentResponse comes only after the online and idle checks. A
             // summary with no response is dropped silently, and no error is logged.
-            if ((arg as ICalibrationSummaryBase).InstrumentResponse != null)
+            if (summary.InstrumentResponse != null)
             {
-                InstrumentService.Cortex.SetCalibration((arg as ICalibrationSummaryBase).InstrumentResponse);
+                InstrumentService.Cortex.SetCalibration(summary.InstrumentResponse);
 
                 //Handle a workaround for dualdeltaT and dualweight for sdt
                 if (summary.InstrumentResponse.CalibrationType == CalibrationTypes.HeatFlow)
                 {
-                    var heatFlow = summary;
-
                     // The GUID is matched across Model.AllCalibrations, not the per-type lists, so
                     // the type filter is what tells the dual calibrations apart from the heat flow
                     // entry itself. Both duals are set after the heat flow, and each one only if a
                     // stored entry with the same GUID exists.
-                    var dualDeltaTCal = Model.AllCalibrations.FirstOrDefault(x => (x.InstrumentResponse.GUID == heatFlow.InstrumentResponse.GUID) && (x.InstrumentResponse.CalibrationType == CalibrationTypes.DualDeltaT));
+                    var dualDeltaTCal = Model.AllCalibrations.FirstOrDefault(x => (x.InstrumentResponse.GUID == summary.InstrumentResponse.GUID) && (x.InstrumentResponse.CalibrationType == CalibrationTypes.DualDeltaT));
 
-                    var dualWeightCal = Model.AllCalibrations.FirstOrDefault(x => (x.InstrumentResponse.GUID == heatFlow.InstrumentResponse.GUID) && (x.InstrumentResponse.CalibrationType == CalibrationTypes.DualWeight));
+                    var dualWeightCal = Model.AllCalibrations.FirstOrDefault(x => (x.InstrumentResponse.GUID == summary.InstrumentResponse.GUID) && (x.InstrumentResponse.CalibrationType == CalibrationTypes.DualWeight));
 
                     if (dualDeltaTCal != null)
                     {
@@ -469,20 +467,20 @@ namespace CalroVex.MercurySdtViewModels.ViewModels.Calibrations
             //Check for valid execution
             if (InstrumentService.Cortex.ProcedureRunStatus != MercuryProcedureRunStatus.Idle)
             {
-                var strMessage = CalroVex.ThermalResources.Properties.Resources.InstrumentNotIdle;
+                var strMessage = Resources.InstrumentNotIdle;
                 NotificationService.LogErrorMessage(2008, strMessage, true);
                 return;
             }
 
-            if ((arg as ICalibrationSummaryBase).InstrumentResponse != null)
+            if (summary.InstrumentResponse != null)
             {
                 // LastUnsetCal is recorded before the instrument call. InitializeSelected can then
                 // show it again as the selection for its type.
-                LastUnsetCal = arg as ICalibrationSummaryBase;
+                LastUnsetCal = summary;
 
                 // Unset works by calibration type, not by GUID. It removes whichever calibration
                 // of this type is active.
-                InstrumentService.Cortex.UnsetCalibration((arg as ICalibrationSummaryBase).InstrumentResponse.CalibrationType);
+                InstrumentService.Cortex.UnsetCalibration(summary.InstrumentResponse.CalibrationType);
 
                 //handle a workaround for dualdeltaT and dualweight
                 if (summary.InstrumentResponse.CalibrationType == CalibrationTypes.HeatFlow)
@@ -547,11 +545,11 @@ namespace CalroVex.MercurySdtViewModels.ViewModels.Calibrations
                 if (Model.AllCalibrations.Any(x => x.InstrumentResponse.CalibrationType == CalibrationTypes.HeatFlow) &&
                      Model.AllCalibrations.Any(x => x.InstrumentResponse.CalibrationType == CalibrationTypes.HeatFlow && x.InstrumentResponse.GUID == cortex.Calibrations[CalibrationTypes.HeatFlow].GUID))
                 {
-                    var calArray = new List<ICalibrationSummaryBase>(Model.AllCalibrations.Where(item => item.InstrumentResponse.CalibrationType == CalibrationTypes.HeatFlow));
+                    var heatFlowCalibrations = Model.AllCalibrations.Where(item => item.InstrumentResponse.CalibrationType == CalibrationTypes.HeatFlow);
                     // Setting the heat flow can already select the matching duals through its
                     // setter. The dual blocks below then overwrite that with what the instrument
                     // actually reports.
-                    SelectedHeatFlowCalibration = calArray.First(x => x.InstrumentResponse.GUID == cortex.Calibrations[CalibrationTypes.HeatFlow].GUID);
+                    SelectedHeatFlowCalibration = heatFlowCalibrations.First(x => x.InstrumentResponse.GUID == cortex.Calibrations[CalibrationTypes.HeatFlow].GUID);
                 }
             }
             else
@@ -566,8 +564,8 @@ namespace CalroVex.MercurySdtViewModels.ViewModels.Calibrations
                 if (Model.AllCalibrations.Any(x => x.InstrumentResponse.CalibrationType == CalibrationTypes.DualDeltaT) &&
                      Model.AllCalibrations.Any(x => x.InstrumentResponse.CalibrationType == CalibrationTypes.DualDeltaT && x.InstrumentResponse.GUID == cortex.Calibrations[CalibrationTypes.DualDeltaT].GUID))
                 {
-                    var calArray = new List<ICalibrationSummaryBase>(Model.AllCalibrations.Where(item => item.InstrumentResponse.CalibrationType == CalibrationTypes.DualDeltaT));
-                    SelectedDualDeltaTCal = calArray.First(x => x.InstrumentResponse.GUID == cortex.Calibrations[CalibrationTypes.DualDeltaT].GUID);
+                    var dualDeltaTCalibrations = Model.AllCalibrations.Where(item => item.InstrumentResponse.CalibrationType == CalibrationTypes.DualDeltaT);
+                    SelectedDualDeltaTCal = dualDeltaTCalibrations.First(x => x.InstrumentResponse.GUID == cortex.Calibrations[CalibrationTypes.DualDeltaT].GUID);
                 }
             }
             else
@@ -582,8 +580,8 @@ namespace CalroVex.MercurySdtViewModels.ViewModels.Calibrations
                 if (Model.AllCalibrations.Any(x => x.InstrumentResponse.CalibrationType == CalibrationTypes.DualWeight) &&
                      Model.AllCalibrations.Any(x => x.InstrumentResponse.CalibrationType == CalibrationTypes.DualWeight && x.InstrumentResponse.GUID == cortex.Calibrations[CalibrationTypes.DualWeight].GUID))
                 {
-                    var calArray = new List<ICalibrationSummaryBase>(Model.AllCalibrations.Where(item => item.InstrumentResponse.CalibrationType == CalibrationTypes.DualWeight));
-                    SelectedDualWeightCal = calArray.First(x => x.InstrumentResponse.GUID == cortex.Calibrations[CalibrationTypes.DualWeight].GUID);
+                    var dualWeightCalibrations = Model.AllCalibrations.Where(item => item.InstrumentResponse.CalibrationType == CalibrationTypes.DualWeight);
+                    SelectedDualWeightCal = dualWeightCalibrations.First(x => x.InstrumentResponse.GUID == cortex.Calibrations[CalibrationTypes.DualWeight].GUID);
                 }
             }
             else
@@ -598,8 +596,8 @@ namespace CalroVex.MercurySdtViewModels.ViewModels.Calibrations
                 if (Model.AllCalibrations.Any(x => x.InstrumentResponse.CalibrationType == CalibrationTypes.Baseline) &&
                      Model.AllCalibrations.Any(x => x.InstrumentResponse.GUID == cortex.Calibrations[CalibrationTypes.Baseline].GUID))
                 {
-                    var calArray = new List<ICalibrationSummaryBase>(Model.AllCalibrations.Where(item => item.InstrumentResponse.CalibrationType == CalibrationTypes.Baseline));
-                    SelectedBaselineCalibration = calArray.First(x => x.InstrumentResponse.GUID == cortex.Calibrations[CalibrationTypes.Baseline].GUID);
+                    var baselineCalibrations = Model.AllCalibrations.Where(item => item.InstrumentResponse.CalibrationType == CalibrationTypes.Baseline);
+                    SelectedBaselineCalibration = baselineCalibrations.First(x => x.InstrumentResponse.GUID == cortex.Calibrations[CalibrationTypes.Baseline].GUID);
                 }
             }
             else
@@ -654,7 +652,7 @@ namespace CalroVex.MercurySdtViewModels.ViewModels.Calibrations
             else
             {
                 //Otherwise set the last unset calibration
-                SelectedTempCalData = ValidateLastUnsetCal(CalibrationTypes.Temperature) ? LastUnsetCal : Model.AllCalibrations.FirstOrDefault(x => x.InstrumentResponse.CalibrationType == CalibrationTypes.Temperature); ;
+                SelectedTempCalData = ValidateLastUnsetCal(CalibrationTypes.Temperature) ? LastUnsetCal : Model.AllCalibrations.FirstOrDefault(x => x.InstrumentResponse.CalibrationType == CalibrationTypes.Temperature);
             }
 
             // Check if Weight Calibration is set. Set it as weight cal from cortex. Otherwise default by setting the last unset weight calibration. 
