@@ -21,7 +21,7 @@ using CalroVex.PrismUtility;
 
 namespace CalroVex.MercurySdtViewModels.ViewModels
 {
-    class ServicePageViewModel : ViewModel<CalroVex.InstrumentSupport.IMercuryInstrument>, IServicePageViewModel
+    class ServicePageViewModel : ViewModel<IMercuryInstrument>, IServicePageViewModel
     {
         #region Fields
         private IApplicationService _applicationService;
@@ -159,7 +159,7 @@ namespace CalroVex.MercurySdtViewModels.ViewModels
             {
                 if (_applicationService.PostTAYesNOMessageBox("AutoSampler Options", "Are you sure you want to apply the Factory Defaults to this autosampler?", ""))
                 {
-                    ((Model.AutoSampler as SDTASNode)).ApplyMfgDefaultsToUserCalibration();
+                    (Model.AutoSampler as SDTASNode).ApplyMfgDefaultsToUserCalibration();
                 }
                 return;
             }
@@ -179,11 +179,11 @@ namespace CalroVex.MercurySdtViewModels.ViewModels
                 csv.AppendLine("Position,Value");
                 // Rows follow the public properties of the UserCalibrationPoints runtime type, one
                 // per line as "Name,Value"; a null value gives "Name," with an empty value.
-                foreach (var prop in  (Model.AutoSampler                          as SDTASNode).UserCalibrationPoints.GetType().GetProperties().ToList())
+                foreach (var prop in (Model.AutoSampler as SDTASNode).UserCalibrationPoints.GetType().GetProperties())
                 {
                     // Values are written and read back under the invariant culture, so a decimal
                     // comma never splits the line on load.
-                    csv.AppendLine(prop.Name + "," + Convert.ToString(prop.GetValue(((Model.AutoSampler as SDTASNode).UserCalibrationPoints)), System.Globalization.CultureInfo.InvariantCulture));
+                    csv.AppendLine(prop.Name + "," + Convert.ToString(prop.GetValue((Model.AutoSampler as SDTASNode).UserCalibrationPoints), System.Globalization.CultureInfo.InvariantCulture));
                 }
 
                 // The dialog adds the ".csv" extension itself, so the chosen name is written as it is.
@@ -202,7 +202,7 @@ namespace CalroVex.MercurySdtViewModels.ViewModels
                 }
 
                 //Load the CSV Here
-                var csv = System.IO.File.ReadAllText(fd.FileName).Split('\n').Select(line => line.Split(',').ToArray());
+                var csv = System.IO.File.ReadAllText(fd.FileName).Split('\n').Select(line => line.Split(','));
                 var props = (Model.AutoSampler as SDTASNode).UserCalibrationPoints.GetType().GetProperties().ToList();
                 // Properties missing from the file keep the defaults of a fresh
                 // AutoSamplerPositionData, not the values now on the instrument.
