@@ -65,7 +65,6 @@ namespace CalroVex.MercurySdtViewModels.ViewModels
 
                 runTimerUpdate = new Timer(1000);
                 runTimerUpdate.Elapsed += runTimerUpdate_Tick;
-                runTimerUpdate.Interval = 1000;
             }
         }
         #endregion Construction
@@ -269,12 +268,9 @@ namespace CalroVex.MercurySdtViewModels.ViewModels
                 if (!SdtInstrument.Cortex.ProgressMode.isSet(MercuryProgressModeEnum.Busy))
                 {
                     // While idle, the estimate is one cycle per pan selected on the instrument.
-                    // For example, 4 selected pans give 4 * 160 = 640 s. Adding seconds to Now and
-                    // then subtracting Now turns that count into a TimeSpan.
-                    EstimatedRemainingTime =
-                        DateTime.Now.AddSeconds(SdtInstrument.Transducer.TareItems
-                                                    .Where(pan => pan.SelectForTare)
-                                                    .ToList().Count * EstimateCycleSeconds) - DateTime.Now;
+                    // For example, 4 selected pans give 4 * 160 = 640 s.
+                    EstimatedRemainingTime = TimeSpan.FromSeconds(
+                        SdtInstrument.Transducer.TareItems.Count(pan => pan.SelectForTare) * EstimateCycleSeconds);
                 }
                 return Model.Tray.OfType<ITareablePan>()
                     .Where(pan => pan.SelectedForTare)
@@ -349,7 +345,7 @@ namespace CalroVex.MercurySdtViewModels.ViewModels
                 if (_tickedOnce)
                 {
                     runTimerUpdate.Stop();
-                    EstimatedRemainingTime = TimeSpan.FromSeconds(0);
+                    EstimatedRemainingTime = TimeSpan.Zero;
                     _tickedOnce = false;
                 }
             }
